@@ -203,7 +203,7 @@ public class CombatStrategyBackendPluginTests : IDisposable
     [InlineData(true, 100, 50, "JumpPassTargetDistance=true", 1)] // passing the target lands at the attack range
     [InlineData(true, 100, 50, "JumpPassTargetDistance=true MinJumpPosition=45", 0)]
     [InlineData(true, 100, 70, "JumpPassTargetDistance=true", 0)] // the attack range's near edge
-    [InlineData(true, 100, 70, "JumpPassTargetDistance=true JumpOutOfAttackRange=true", 1)]
+    [InlineData(true, 100, 75, "JumpPassTargetDistance=true JumpOutOfAttackRange=true", 1)] // short of the arena minimum
     [InlineData(true, 100, 80, "JumpPassTargetDistance=true JumpOutOfAttackRange=true", 0)] // the arena minimum reached
     [InlineData(true, 100, 0, "DistanceAllowJumpForward=60", 0)]
     [InlineData(true, 40, 0, "", 0)] // the target behind a forward jump
@@ -211,7 +211,7 @@ public class CombatStrategyBackendPluginTests : IDisposable
     [InlineData(false, 30, 20, "TargetDistance=80", 2)] // backward: charging toward the attack range's far edge
     [InlineData(false, 30, 30, "TargetDistance=80", 0)]
     [InlineData(false, 30, 30, "TargetDistance=80 JumpOutOfAttackRange=true", 2)]
-    [InlineData(false, 30, 70, "TargetDistance=80 JumpPassTargetDistance=true JumpOutOfAttackRange=true", 2)]
+    [InlineData(false, 30, 85, "TargetDistance=80 JumpPassTargetDistance=true JumpOutOfAttackRange=true", 2)] // short of the arena maximum
     [InlineData(false, 30, 70, "TargetDistance=80 JumpPassTargetDistance=true JumpOutOfAttackRange=true MaxJumpPosition=100", 0)]
     [InlineData(false, 30, 90, "TargetDistance=80 JumpPassTargetDistance=true JumpOutOfAttackRange=true", 0)] // the arena maximum reached
     [InlineData(false, 30, 0, "TargetDistance=80 DistanceAllowJumpBackward=60", 0)]
