@@ -37,12 +37,14 @@ var combat = new CombatDomain();
 combat.PrepareCombat(self, new CombatCharacter(), 62, 20, 120);
 combat.StartCombat();
 
+int MoveState() => self.KeepMoving ? (self.MoveForward ? 1 : 2) : 0;
+
 void Frame(string label)
 {
     int attacks = combat.NormalAttackCount;
     short distance = combat.GetCurrentDistance();
     combat.OnUpdate(context);
-    Console.WriteLine($"{label}: distance {distance}, move state {(self.KeepMoving ? (self.MoveForward ? 1 : 2) : 0)}, attacks {combat.NormalAttackCount - attacks}");
+    Console.WriteLine($"{label}: distance {distance}, move state {MoveState()}, attacks {combat.NormalAttackCount - attacks}");
 }
 
 Console.WriteLine($"walk to TargetDistance {CombatStrategyBackendPlugin.targetDistance}");
@@ -73,7 +75,7 @@ Request(46, 2, pool => Serializer.Serialize(pool, 80));
 Console.WriteLine($"request 46 target distance 80: TargetDistance {CombatStrategyBackendPlugin.targetDistance}");
 Frame("walk");
 Request(46, 0, pool => Serializer.Serialize(pool, false));
-Console.WriteLine($"request 46 auto-move off: AutoMove {CombatStrategyBackendPlugin.autoMove}, move state {(self.KeepMoving ? 1 : 0)}");
+Console.WriteLine($"request 46 auto-move off: AutoMove {CombatStrategyBackendPlugin.autoMove}, move state {MoveState()}");
 Request(12, 0, pool => Serializer.Serialize(pool, true));
 Console.WriteLine($"request 12: reached the game: {string.Join(", ", combat.CalledMethodIds)}");
 
