@@ -34,7 +34,7 @@ plugin.Initialize();
 var context = new DataContext();
 var self = new CombatCharacter { AttackRange = new AttackRange { Outer = 20, Inner = 60 }, Mobility = 500, MaxMobility = 1000 };
 var combat = new CombatDomain();
-combat.PrepareCombat(self, new CombatCharacter(), 62, 20, 120);
+combat.PrepareCombat(self, new CombatCharacter(), 66, 20, 120);
 combat.StartCombat();
 
 int MoveState() => self.KeepMoving ? (self.MoveForward ? 1 : 2) : 0;

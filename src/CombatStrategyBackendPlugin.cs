@@ -86,7 +86,7 @@ namespace CombatStrategy
 
         /// <summary>
         /// Fires a normal attack only when no jump is being prepared and the current distance lies
-        /// inside the attack range narrowed by attackBuffer on each side, so a jump in progress is
+        /// inside the attack range widened by attackBuffer on each side, so a jump in progress is
         /// never cut short by an attack.
         /// </summary>
         private static void PerformAutoAttack(CombatDomain instance, DataContext context, CombatCharacter selfChar)
@@ -98,18 +98,18 @@ namespace CombatStrategy
                 (byte CurrentDistMin, byte CurrentDistMax) = instance.GetDistanceRange();
                 int currentAttackRangeInner = selfChar.GetAttackRange().Inner;
                 // Inner is the far edge of reach here (distance must be below it). The buffer
-                // narrows it only while the edge is below the arena maximum.
+                // widens it only while the edge is below the arena maximum.
                 if (currentAttackRangeInner < CurrentDistMax)
                 {
-                    currentAttackRangeInner -= attackBuffer;
+                    currentAttackRangeInner += attackBuffer;
                 }
                 int currentAttackRangeOuter = selfChar.GetAttackRange().Outer;
-                // Outer is the near edge (distance must be above it). It is pushed inward by
+                // Outer is the near edge (distance must be above it). It is pushed outward by
                 // attackBuffer only while it is above the arena minimum. With Outer 20, Inner 60
-                // and buffer 5, attacks fire for distances 26 to 54.
+                // and buffer 5, attacks fire for distances 16 to 64.
                 if (currentAttackRangeOuter > CurrentDistMin)
                 {
-                    currentAttackRangeOuter += attackBuffer;
+                    currentAttackRangeOuter -= attackBuffer;
                 }
                 if (instance.GetCurrentDistance() < currentAttackRangeInner &&
                         instance.GetCurrentDistance() > currentAttackRangeOuter)

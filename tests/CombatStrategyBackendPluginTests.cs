@@ -159,12 +159,12 @@ public class CombatStrategyBackendPluginTests : IDisposable
     }
 
     [Theory]
-    [InlineData(35, 30, 60, 0, 0, 0)] // the near edge narrowed by the buffer
-    [InlineData(55, 30, 60, 0, 0, 0)] // the far edge narrowed by the buffer
+    [InlineData(26, 30, 60, 0, 0, 1)] // the near edge widened by the buffer
+    [InlineData(64, 30, 60, 0, 0, 1)] // the far edge widened by the buffer
     [InlineData(45, 30, 60, 1, 0, 0)] // a jump being prepared
     [InlineData(45, 30, 60, 0, 10, 0)] // distance already prepared for a jump
-    [InlineData(21, 20, 60, 0, 0, 1)] // no buffer where the near edge meets the arena minimum
-    [InlineData(119, 30, 120, 0, 0, 1)] // no buffer where the far edge meets the arena maximum
+    [InlineData(20, 20, 60, 0, 0, 0)] // no buffer where the near edge meets the arena minimum
+    [InlineData(120, 30, 120, 0, 0, 0)] // no buffer where the far edge meets the arena maximum
     public void AutoAttackRules(short distance, int outer, int inner, int jumpPreparedFrame, int jumpPreparedDistance, int attacks)
     {
         Load("AutoMove=false");
