@@ -275,9 +275,9 @@ namespace CombatStrategy
             }
         }
 
-        // Prefix and Postfix
+        // Prefixes
         [HarmonyPrefix, HarmonyPatch(typeof(CombatDomain), "OnUpdate")]
-        public static void CombatDomain_OnUpdate_Postfix(
+        public static void CombatDomain_OnUpdate_Prefix(
                 CombatDomain __instance,
                 DataContext context
                 , bool ____startCombatCalled
