@@ -39,7 +39,7 @@ namespace CombatStrategy
         public static bool allowOppositeMoveInJumpingSkill;
         public static bool JumpPassTargetDistance;
         public static bool JumpOutOfAttackRange;
-        public static int MinJumpLocation;
+        public static int MinJumpPosition;
         public static int MaxJumpPosition;
 
         public override void OnModSettingUpdate()
@@ -61,7 +61,7 @@ namespace CombatStrategy
             DomainManager.Mod.GetSetting(ModIdStr, "AllowOppositeMoveInJumpingSkill", ref allowOppositeMoveInJumpingSkill);
             DomainManager.Mod.GetSetting(ModIdStr, "JumpPassTargetDistance", ref JumpPassTargetDistance);
             DomainManager.Mod.GetSetting(ModIdStr, "JumpOutOfAttackRange", ref JumpOutOfAttackRange);
-            DomainManager.Mod.GetSetting(ModIdStr, "MinJumpPosition", ref MinJumpLocation);
+            DomainManager.Mod.GetSetting(ModIdStr, "MinJumpPosition", ref MinJumpPosition);
             DomainManager.Mod.GetSetting(ModIdStr, "MaxJumpPosition", ref MaxJumpPosition);
 
             // calculate a few settings for later performance
@@ -142,7 +142,7 @@ namespace CombatStrategy
                     int jump = selfChar.MoveData.CanPartlyJump ? selfChar.GetJumpPreparedDistance() + 10 : selfChar.MoveData.MaxJumpForwardDist;
                     int maximumJumpPosition = Math.Max(CurrentDistance - jump, CurrentDistMin);
                     // set up jump constraints
-                    int desiredJumpPosition = MinJumpLocation;
+                    int desiredJumpPosition = MinJumpPosition;
                     // Unless passing is allowed, the landing target is never nearer than
                     // targetDistance; the attack-range clamp below can still pull it further out
                     // to the range edge.

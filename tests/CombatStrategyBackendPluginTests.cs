@@ -93,7 +93,7 @@ public class CombatStrategyBackendPluginTests : IDisposable
             CombatStrategyBackendPlugin.attackBuffer, CombatStrategyBackendPlugin.targetDistance,
             CombatStrategyBackendPlugin.mobilityAllowForward, CombatStrategyBackendPlugin.mobilityAllowBackward,
             CombatStrategyBackendPlugin.distanceAllowJumpForward, CombatStrategyBackendPlugin.distanceAllowJumpBackward,
-            CombatStrategyBackendPlugin.mobilityRecoverCap, CombatStrategyBackendPlugin.MinJumpLocation,
+            CombatStrategyBackendPlugin.mobilityRecoverCap, CombatStrategyBackendPlugin.MinJumpPosition,
             CombatStrategyBackendPlugin.MaxJumpPosition
         });
         Assert.True(CombatStrategyBackendPlugin.allowOppositeMoveInJumpingSkill);
