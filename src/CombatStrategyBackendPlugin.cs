@@ -1,4 +1,3 @@
-using CombatStrategy;
 using GameData.Common;
 using GameData.Domains.Combat;
 using GameData.Domains.Mod;
@@ -231,7 +230,7 @@ namespace CombatStrategy
             // 1 is forward, 2 is backward
             int direction = CurrentDistance > targetDistance ? 1 : 2;
             // set to false to go backward
-            bool forwardOrBackward = direction == 1 ? true : false;
+            bool forwardOrBackward = direction == 1;
 
             // if we're moving in a different direction, stop moving
             if (selfChar.KeepMoving && selfChar.MoveForward != forwardOrBackward)
